@@ -1,0 +1,358 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MongoDB.Driver;
+using Common.Models;
+using Common.MongoT;
+using System.Threading.Tasks;
+using Common.Models.ForAPI;
+
+namespace MongoProject
+{
+    public class MongoHelper : IMongoHelper
+    {
+        private IMongoDatabase db;
+        public MongoHelper(MongoDBConfig config)
+        {
+            MongoClient client = new(config.ConnectionString);
+            db = client.GetDatabase(config.Database);
+
+            IMongoCollection<User> users = db.GetCollection<User>("Users");
+            try
+            {
+                users.InsertOne(new User()
+                {
+                    UserName = "Admin",
+                    Password = "pass",
+                    UserType = userType.ADMIN
+                });
+            }
+            catch (Exception)
+            {
+            }
+        }
+        
+        public User GetUser(string uname, string pass)
+        {
+            IMongoCollection<User> users = db.GetCollection<User>("Users");
+            User res = users.Find(u => u.UserName == uname && u.Password == pass).FirstOrDefault();
+            return res;
+        }
+        public async Task<bool> InsertProduct(Product product)
+        {
+            IMongoCollection<Product> productColl = db.GetCollection<Product>("Products");
+            await productColl.InsertOneAsync(product);
+
+            return true;
+        }
+
+        public List<ManagerId> GetManagers()
+        {
+            IMongoCollection<ManagerId> managerId = db.GetCollection<ManagerId>("ManagersDetail");
+            return managerId.Find(new MongoDB.Bson.BsonDocument()).ToList();
+        }
+
+        public Manager GetManager(Guid managerid)
+        {
+            try
+            {
+                IMongoCollection<Manager> manager = db.GetCollection<Manager>("Managers");
+                return manager.Find(man => man.ManagerId == managerid).FirstOrDefault();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public bool AddStaff(UserCred staffcred)
+        {
+            IMongoCollection<Staff> staffDetail = db.GetCollection<Staff>("Staffs");
+            IMongoCollection<UserCred> userdet = db.GetCollection<UserCred>("Users");
+            userdet.InsertOne(staffcred);
+            Staff staffsd = new()
+            {
+                StaffDetails = new AuthenticatedUser(staffcred, userType.STAFF),
+                StaffId = staffcred.UserId,
+                AssignedContactsTable = staffcred.UserId + "_Contacts",
+                AssignedProductsTable = staffcred.UserId + "_Products"
+            };
+            staffDetail.InsertOne(staffsd);
+
+            return true;
+        }
+
+        public List<Staff> GetAllStaff(string name)
+        {
+            IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
+            List<Staff> staffs = staff.Find(staff => staff.StaffDetails.UserName.ToLower().Contains(name) && staff.IsStaffActive == true).ToList();
+            return staffs;
+        }
+
+        public List<Staff> GetAllUnAssignedStaff(string name)
+        {
+            IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
+            List<Staff> staffs = staff.Find(staff => staff.StaffDetails.UserName.Contains(name) && staff.IsStaffActive == true &&  staff.AssignedTo.UserType == userType.NONE).ToList();
+            return staffs;
+        }
+
+        public bool CreateManager(UserCred managerCred)
+        {
+            try
+            {
+                IMongoCollection<UserCred> managerdet = db.GetCollection<UserCred>("Users");
+                managerdet.InsertOne(managerCred);
+
+                IMongoCollection<ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
+                IMongoCollection<Manager> managers = db.GetCollection<Manager>("Managers");
+                AuthenticatedUser authenticatedUser = new(managerCred, userType.MANAGER);
+
+                ManagerId managerId = new ()
+                {
+                    Id = managerCred.UserId,
+                    Manager = authenticatedUser
+                };
+                managerDetails.InsertOne(managerId);
+                Manager manager = new ()
+                {
+                    ManagerId = managerCred.UserId,
+                    ManagerDetails = authenticatedUser,
+                    AssignedContactsTable = managerCred.UserId + "_Contacts",
+                    AssignedProductsTable = managerCred.UserId + "_Products",
+                    AssignedStaffsTable = managerCred.UserId + "_Staffs"
+                };
+                managers.InsertOne(manager);
+
+                return true;
+            }
+            catch (Exception)
+            {
+                
+            }
+            return false;
+        }
+
+        public IEnumerable<ManagerId> GetManagersList(string key)
+        {
+            try
+            { 
+            IMongoCollection <ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
+            IEnumerable<ManagerId> manager = managerDetails.Find(m => m.Manager.UserName.ToLower().Contains(key)).ToList();
+            return manager;
+            }
+            catch (Exception )
+            {
+
+                return null;
+            }
+        }
+
+        public bool AddProduct(Product product)
+        {
+            try
+            {
+                IMongoCollection<Product> Products = db.GetCollection<Product>("Products");
+                Products.InsertOne(product);
+                return true;
+            }
+            catch (Exception )
+            {
+
+                return false;
+            }
+        }
+
+        public bool AddContact(Contact contact)
+        {
+            try
+            {
+                IMongoCollection<Contact> contacts = db.GetCollection<Contact>("Contacts");
+                contacts.InsertOne(contact);
+                return true;
+            }
+            catch (Exception )
+            {
+
+            }
+            return false;
+        }
+
+        public bool AssignProductToManager(AddRemoveProduct data)
+        {
+            try
+            {
+                IMongoCollection<Product> managerProducts = db.GetCollection<Product>(data.id + "_Products");
+                IMongoCollection<Product> products = db.GetCollection<Product>("Products");
+
+                for(int i = 0; i < data.Products.Count; i++)
+                {
+                    data.Products[i].Ids.Add(data.id);
+                    var upd = Builders<Product>.Update.Set(p => p.Ids, data.Products[i].Ids);
+                    products.UpdateOne(p => p.ProductId == data.Products[i].ProductId, upd);
+                    managerProducts.InsertOne(data.Products[i]);
+                }
+                return true;
+            }
+            catch (Exception )
+            {
+            }
+            return false;
+        }
+
+        public bool RemoveProductToManager(AddRemoveProduct data)
+        {
+            try
+            {
+                data.Product.Ids.RemoveAll(d => d == data.id);
+                IMongoCollection<Product> products = db.GetCollection<Product>("Products");
+                var upd = Builders<Product>.Update.Set(p => p.Ids, data.Product.Ids);
+                products.UpdateOne(p => p.ProductId == data.Product.ProductId, upd);
+
+                IMongoCollection<Product> managerProducts = db.GetCollection<Product>(data.id + "_Products");
+                managerProducts.DeleteOne(p => p.ProductId == data.Product.ProductId);
+
+                List<Staff> staffs = db.GetCollection<Staff>(data.id + "_Staffs").Find(s => s.IsStaffActive == true).ToList();
+                for(int i = 0; i < staffs.Count; i++)
+                {
+                    if(data.Product.Ids.Contains((staffs[i].StaffId).ToString()))
+                    {
+                        IMongoCollection<Product> staffProducts = db.GetCollection<Product>(staffs[i].StaffId.ToString() + "_Products");
+                        staffProducts.DeleteOne(p => p.ProductId == data.Product.ProductId);
+                    }
+                }
+
+                return true;
+            }
+            catch (Exception )
+            {
+            }
+            return false;
+        }
+
+        public bool AssignStaffToManager(List<Staff> staff, string Table, AuthenticatedUser User)
+        {
+            try
+            {
+                IMongoCollection<Staff> managerStaffs = db.GetCollection<Staff>(Table);
+                IMongoCollection<Staff> staffs = db.GetCollection<Staff>("Staffs");
+                var upd = Builders<Staff>.Update.Set(p => p.AssignedTo, User);
+
+                for(int i = 0; i < staff.Count; i++)
+                {
+                    staffs.UpdateOne(s => s.StaffId == staff[i].StaffId, upd);
+                    staff[i].AssignedTo = User;
+                }
+
+                managerStaffs.InsertMany(staff);
+                return true;
+            }
+            catch (Exception )
+            {
+            }
+            return false;
+        }
+
+        public bool RemoveStaffToManager(Staff staff)
+        {
+            try
+            {
+                AuthenticatedUser au = new();
+                au.UserType = userType.NONE;
+                IMongoCollection<Staff> staffs = db.GetCollection<Staff>("Staffs");
+                Staff stored = staffs.Find(s => s.StaffId == staff.StaffId).FirstOrDefault();
+                if (stored == null)
+                {
+                    return false;
+                }
+                IMongoCollection<Staff> managerStaffs = db.GetCollection<Staff>(stored.AssignedTo.uid + "_Staffs");
+                var upd = Builders<Staff>.Update.Set(p => p.AssignedTo, au);
+                staffs.UpdateOne(s => s.StaffId == stored.StaffId, upd);
+                managerStaffs.DeleteOne(s => s.StaffId == stored.StaffId);
+                db.DropCollection(stored.AssignedProductsTable);
+                db.DropCollection(stored.AssignedContactsTable);
+
+                return true;
+            }
+            catch (Exception )
+            {
+            }
+            return false;
+        }
+
+        public List<Product> GetProducts(string key)
+        {
+            IMongoCollection<Product> products = db.GetCollection<Product>("Products");
+            return products.Find(p => p.Name.ToLower().Contains(key)).ToList();
+        }
+        public bool DeleteProduct(Product product)
+        {
+            IMongoCollection<Product> products = db.GetCollection<Product>("Products");
+            DeleteResult res  = products.DeleteOne(p => p.ProductId == product.ProductId);
+            for(int i = 0; i < product.Ids.Count; i++)
+            {
+                IMongoCollection<Product> tableProducts = db.GetCollection<Product>(product.Ids[i] + "_Products");
+                try
+                {
+                    tableProducts.DeleteOne(p => p.ProductId == product.ProductId);
+                }
+                catch (Exception )
+                {
+
+                }
+            }
+            if(res.IsAcknowledged)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        public List<Contact> GetAllContacts()
+        {
+            IMongoCollection<Contact> contact = db.GetCollection<Contact>("Contacts");
+            return contact.Find(new MongoDB.Bson.BsonDocument()).ToList();
+        }
+
+        public List<Staff> GetManagersStaff(string TableName)
+        {
+            IMongoCollection<Staff> managerStaff = db.GetCollection<Staff>(TableName);
+          return  managerStaff.Find(s => s.IsStaffActive == true).ToList();
+        }
+
+        public bool DeleteStaff(Guid id)
+        {
+            try
+            {
+                IMongoCollection<Staff> staffs = db.GetCollection<Staff>("Staffs");
+                Staff s = staffs.Find(s => s.StaffId == id).FirstOrDefault();
+                staffs.DeleteOne(s => s.StaffId == id);
+                db.DropCollection(s.AssignedProductsTable);
+                db.DropCollection(s.AssignedContactsTable);
+                if (s.AssignedTo.UserType != userType.NONE)
+                {
+                    IMongoCollection<Staff> managerStaffs = db.GetCollection<Staff>(s.AssignedTo.uid + "_Staffs");
+                    managerStaffs.DeleteOne(s => s.StaffId == id);
+                }
+                return true;
+            }
+            catch (Exception )
+            {
+            }
+            return false;
+        }
+
+        public List<Product> GetManagerProducts(string tableName)
+        {
+            try
+            {
+                IMongoCollection<Product> person = db.GetCollection<Product>(tableName);
+                return person.Find(new MongoDB.Bson.BsonDocument()).ToList();
+            }
+            catch (Exception)
+            {
+
+                return null;
+            }
+        }
+    }
+}
