@@ -6,6 +6,9 @@ using Common.Models;
 using Common.MongoT;
 using System.Threading.Tasks;
 using Common.Models.ForAPI;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using MongoDB.Bson.Serialization.Serializers;
 
 namespace MongoProject
 {
@@ -14,6 +17,7 @@ namespace MongoProject
         private IMongoDatabase db;
         public MongoHelper(MongoDBConfig config)
         {
+            BsonSerializer.TryRegisterSerializer(new GuidSerializer(GuidRepresentation.Standard));
             MongoClient client = new(config.ConnectionString);
             db = client.GetDatabase(config.Database);
 
@@ -353,6 +357,174 @@ namespace MongoProject
 
                 return null;
             }
+        }
+
+        public bool UpdateManager(Manager manager)
+        {
+            try
+            {
+                db.GetCollection<Manager>("Managers").ReplaceOne(m => m.ManagerId == manager.ManagerId, manager);
+                var upd = Builders<ManagerId>.Update.Set(m => m.Manager, manager.ManagerDetails);
+                db.GetCollection<ManagerId>("ManagersDetail").UpdateOne(m => m.Id == manager.ManagerId, upd);
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public bool DeActivateManager(Manager manager)
+        {
+            try
+            {
+                var upd = Builders<Manager>.Update.Set(m => m.IsManagerActive, false);
+                db.GetCollection<Manager>("Managers").UpdateOne(m => m.ManagerId == manager.ManagerId, upd);
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public Staff GetStaff(Guid id)
+        {
+            try
+            {
+                return db.GetCollection<Staff>("Staffs").Find(s => s.StaffId == id).FirstOrDefault();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public bool DeActivateStaff(Guid staff)
+        {
+            return SetStaffActive(staff, false);
+        }
+
+        public bool ActivateStaff(Guid staff)
+        {
+            return SetStaffActive(staff, true);
+        }
+
+        private bool SetStaffActive(Guid id, bool active)
+        {
+            try
+            {
+                IMongoCollection<Staff> staffs = db.GetCollection<Staff>("Staffs");
+                Staff s = staffs.Find(s => s.StaffId == id).FirstOrDefault();
+                var upd = Builders<Staff>.Update.Set(p => p.IsStaffActive, active);
+                staffs.UpdateOne(s => s.StaffId == id, upd);
+                if (s.AssignedTo.UserType != userType.NONE)
+                {
+                    db.GetCollection<Staff>(s.AssignedTo.uid + "_Staffs").UpdateOne(s => s.StaffId == id, upd);
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public bool AddContacts(IEnumerable<Contact> contacts)
+        {
+            try
+            {
+                db.GetCollection<Contact>("Contacts").InsertMany(contacts);
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public bool RemoveContact(Guid contactid)
+        {
+            try
+            {
+                IMongoCollection<Contact> contacts = db.GetCollection<Contact>("Contacts");
+                Contact contact = contacts.Find(c => c.ContactId == contactid).FirstOrDefault();
+                contacts.DeleteOne(c => c.ContactId == contactid);
+                foreach (string id in contact.Ids)
+                {
+                    db.GetCollection<Contact>(id + "_Contacts").DeleteOne(c => c.ContactId == contactid);
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public bool UpdateProduct(Product product)
+        {
+            try
+            {
+                db.GetCollection<Product>("Products").ReplaceOne(p => p.ProductId == product.ProductId, product);
+                foreach (string id in product.Ids)
+                {
+                    db.GetCollection<Product>(id + "_Products").ReplaceOne(p => p.ProductId == product.ProductId, product);
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public bool RemoveProduct(Guid product)
+        {
+            try
+            {
+                Product stored = db.GetCollection<Product>("Products").Find(p => p.ProductId == product).FirstOrDefault();
+                return stored != null && DeleteProduct(stored);
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public bool AssignProducts(IEnumerable<Product> products)
+        {
+            return Assign(products, "Products", p => p.ProductId, p => p.Ids);
+        }
+
+        public bool AssignContacts(IEnumerable<Contact> contacts)
+        {
+            return Assign(contacts, "Contacts", c => c.ContactId, c => c.Ids);
+        }
+
+        /// <summary>
+        /// Stores each item's Ids on its entry in the table and puts the item, once, into the
+        /// "<id>_" table of each of those ids.
+        /// </summary>
+        private bool Assign<T>(IEnumerable<T> items, string table, Func<T, Guid> key, Func<T, List<string>> ids)
+        {
+            try
+            {
+                foreach (T item in items)
+                {
+                    FilterDefinition<T> match = Builders<T>.Filter.Eq("_id", key(item));
+                    db.GetCollection<T>(table).UpdateOne(match, Builders<T>.Update.Set("Ids", ids(item)));
+                    foreach (string id in ids(item))
+                    {
+                        db.GetCollection<T>(id + "_" + table).ReplaceOne(match, item, new ReplaceOptions { IsUpsert = true });
+                    }
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
         }
     }
 }

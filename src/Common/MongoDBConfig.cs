@@ -1,0 +1,8 @@
+namespace Common.MongoT
+{
+    public class MongoDBConfig
+    {
+        public string ConnectionString { get; set; }
+        public string Database { get; set; }
+    }
+}
