@@ -9,6 +9,7 @@ using Common.Models.ForAPI;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
+using System.Security.Cryptography;
 
 namespace MongoProject
 {
@@ -27,7 +28,7 @@ namespace MongoProject
                 users.InsertOne(new User()
                 {
                     UserName = "Admin",
-                    Password = "pass",
+                    Password = Hash(config.AdminPassword),
                     UserType = userType.ADMIN
                 });
             }
@@ -39,8 +40,14 @@ namespace MongoProject
         public User GetUser(string uname, string pass)
         {
             IMongoCollection<User> users = db.GetCollection<User>("Users");
-            User res = users.Find(u => u.UserName == uname && u.Password == pass).FirstOrDefault();
-            return res;
+            User res = users.Find(u => u.UserName == uname).FirstOrDefault();
+            return res != null && res.Password == Hash(pass, res.Password.Split(':')[0]) ? res : null;
+        }
+
+        private static string Hash(string pass, string salt = null)
+        {
+            salt ??= Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+            return salt + ":" + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(pass, Convert.FromBase64String(salt), 100000, HashAlgorithmName.SHA256, 32));
         }
         public async Task<bool> InsertProduct(Product product)
         {
@@ -73,6 +80,7 @@ namespace MongoProject
         {
             IMongoCollection<Staff> staffDetail = db.GetCollection<Staff>("Staffs");
             IMongoCollection<UserCred> userdet = db.GetCollection<UserCred>("Users");
+            staffcred.Password = Hash(staffcred.Password);
             userdet.InsertOne(staffcred);
             Staff staffsd = new()
             {
@@ -105,6 +113,7 @@ namespace MongoProject
             try
             {
                 IMongoCollection<UserCred> managerdet = db.GetCollection<UserCred>("Users");
+                managerCred.Password = Hash(managerCred.Password);
                 managerdet.InsertOne(managerCred);
 
                 IMongoCollection<ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");

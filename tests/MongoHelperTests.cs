@@ -53,6 +53,8 @@ namespace MongoProject.Tests
             Assert.Equal(userType.ADMIN, helper.GetUser("Admin", "pass").UserType);
             Assert.Equal(userType.MANAGER, helper.GetUser("mia", "mia-pass").UserType);
             Assert.Equal(userType.STAFF, helper.GetUser("sam", "sam-pass").UserType);
+            Assert.NotEqual("sam-pass", helper.GetUser("sam", "sam-pass").Password);
+            Assert.NotNull(new MongoHelper(new MongoDBConfig { ConnectionString = ConnectionString, Database = database + "2", AdminPassword = "pw" }).GetUser("Admin", "pw"));
         }
 
         [Fact]

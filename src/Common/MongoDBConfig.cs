@@ -4,5 +4,6 @@ namespace Common.MongoT
     {
         public string ConnectionString { get; set; }
         public string Database { get; set; }
+        public string AdminPassword { get; set; } = "pass";
     }
 }
