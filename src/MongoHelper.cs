@@ -97,7 +97,7 @@ namespace MongoProject
         public List<Staff> GetAllStaff(string name)
         {
             IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
-            List<Staff> staffs = staff.Find(staff => staff.StaffDetails.UserName.ToLower().Contains(name) && staff.IsStaffActive == true).ToList();
+            List<Staff> staffs = staff.Find(staff => staff.StaffDetails.UserName.ToLower().Contains(name.ToLower()) && staff.IsStaffActive == true).ToList();
             return staffs;
         }
 
@@ -150,7 +150,7 @@ namespace MongoProject
             try
             { 
             IMongoCollection <ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
-            IEnumerable<ManagerId> manager = managerDetails.Find(m => m.Manager.UserName.ToLower().Contains(key)).ToList();
+            IEnumerable<ManagerId> manager = managerDetails.Find(m => m.Manager.UserName.ToLower().Contains(key.ToLower())).ToList();
             return manager;
             }
             catch (Exception )
@@ -219,7 +219,6 @@ namespace MongoProject
                 data.Product.Ids.RemoveAll(d => d == data.id);
                 IMongoCollection<Product> products = db.GetCollection<Product>("Products");
                 var upd = Builders<Product>.Update.Set(p => p.Ids, data.Product.Ids);
-                products.UpdateOne(p => p.ProductId == data.Product.ProductId, upd);
 
                 IMongoCollection<Product> managerProducts = db.GetCollection<Product>(data.id + "_Products");
                 managerProducts.DeleteOne(p => p.ProductId == data.Product.ProductId);
@@ -231,8 +230,10 @@ namespace MongoProject
                     {
                         IMongoCollection<Product> staffProducts = db.GetCollection<Product>(staffs[i].StaffId.ToString() + "_Products");
                         staffProducts.DeleteOne(p => p.ProductId == data.Product.ProductId);
+                        data.Product.Ids.Remove(staffs[i].StaffId.ToString());
                     }
                 }
+                products.UpdateOne(p => p.ProductId == data.Product.ProductId, upd);
 
                 return true;
             }
@@ -295,7 +296,7 @@ namespace MongoProject
         public List<Product> GetProducts(string key)
         {
             IMongoCollection<Product> products = db.GetCollection<Product>("Products");
-            return products.Find(p => p.Name.ToLower().Contains(key)).ToList();
+            return products.Find(p => p.Name.ToLower().Contains(key.ToLower())).ToList();
         }
         public bool DeleteProduct(Product product)
         {
