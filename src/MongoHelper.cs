@@ -59,8 +59,8 @@ namespace MongoProject
 
         public List<ManagerId> GetManagers()
         {
-            IMongoCollection<ManagerId> managerId = db.GetCollection<ManagerId>("ManagersDetail");
-            return managerId.Find(new MongoDB.Bson.BsonDocument()).ToList();
+            IMongoCollection<ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
+            return managerDetails.Find(new MongoDB.Bson.BsonDocument()).ToList();
         }
 
         public Manager GetManager(Guid managerid)
@@ -78,18 +78,18 @@ namespace MongoProject
 
         public bool AddStaff(UserCred staffcred)
         {
-            IMongoCollection<Staff> staffDetail = db.GetCollection<Staff>("Staffs");
-            IMongoCollection<UserCred> userdet = db.GetCollection<UserCred>("Users");
+            IMongoCollection<Staff> staffs = db.GetCollection<Staff>("Staffs");
+            IMongoCollection<UserCred> users = db.GetCollection<UserCred>("Users");
             staffcred.Password = Hash(staffcred.Password);
-            userdet.InsertOne(staffcred);
-            Staff staffsd = new()
+            users.InsertOne(staffcred);
+            Staff staff = new()
             {
                 StaffDetails = new AuthenticatedUser(staffcred, userType.STAFF),
                 StaffId = staffcred.UserId,
                 AssignedContactsTable = staffcred.UserId + "_Contacts",
                 AssignedProductsTable = staffcred.UserId + "_Products"
             };
-            staffDetail.InsertOne(staffsd);
+            staffs.InsertOne(staff);
 
             return true;
         }
@@ -97,14 +97,14 @@ namespace MongoProject
         public List<Staff> GetAllStaff(string name)
         {
             IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
-            List<Staff> staffs = staff.Find(staff => staff.StaffDetails.UserName.ToLower().Contains(name.ToLower()) && staff.IsStaffActive == true).ToList();
+            List<Staff> staffs = staff.Find(s => s.StaffDetails.UserName.ToLower().Contains(name.ToLower()) && s.IsStaffActive == true).ToList();
             return staffs;
         }
 
         public List<Staff> GetAllUnAssignedStaff(string name)
         {
             IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
-            List<Staff> staffs = staff.Find(staff => staff.StaffDetails.UserName.Contains(name) && staff.IsStaffActive == true &&  staff.AssignedTo.UserType == userType.NONE).ToList();
+            List<Staff> staffs = staff.Find(s => s.StaffDetails.UserName.Contains(name) && s.IsStaffActive == true &&  s.AssignedTo.UserType == userType.NONE).ToList();
             return staffs;
         }
 
@@ -112,9 +112,9 @@ namespace MongoProject
         {
             try
             {
-                IMongoCollection<UserCred> managerdet = db.GetCollection<UserCred>("Users");
+                IMongoCollection<UserCred> users = db.GetCollection<UserCred>("Users");
                 managerCred.Password = Hash(managerCred.Password);
-                managerdet.InsertOne(managerCred);
+                users.InsertOne(managerCred);
 
                 IMongoCollection<ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
                 IMongoCollection<Manager> managers = db.GetCollection<Manager>("Managers");
@@ -164,8 +164,8 @@ namespace MongoProject
         {
             try
             {
-                IMongoCollection<Product> Products = db.GetCollection<Product>("Products");
-                Products.InsertOne(product);
+                IMongoCollection<Product> products = db.GetCollection<Product>("Products");
+                products.InsertOne(product);
                 return true;
             }
             catch (Exception )
@@ -243,18 +243,18 @@ namespace MongoProject
             return false;
         }
 
-        public bool AssignStaffToManager(List<Staff> staff, string Table, AuthenticatedUser User)
+        public bool AssignStaffToManager(List<Staff> staff, string Table, AuthenticatedUser manager)
         {
             try
             {
                 IMongoCollection<Staff> managerStaffs = db.GetCollection<Staff>(Table);
                 IMongoCollection<Staff> staffs = db.GetCollection<Staff>("Staffs");
-                var upd = Builders<Staff>.Update.Set(p => p.AssignedTo, User);
+                var upd = Builders<Staff>.Update.Set(p => p.AssignedTo, manager);
 
                 for(int i = 0; i < staff.Count; i++)
                 {
                     staffs.UpdateOne(s => s.StaffId == staff[i].StaffId, upd);
-                    staff[i].AssignedTo = User;
+                    staff[i].AssignedTo = manager;
                 }
 
                 managerStaffs.InsertMany(staff);
@@ -323,8 +323,8 @@ namespace MongoProject
 
         public List<Contact> GetAllContacts()
         {
-            IMongoCollection<Contact> contact = db.GetCollection<Contact>("Contacts");
-            return contact.Find(new MongoDB.Bson.BsonDocument()).ToList();
+            IMongoCollection<Contact> contacts = db.GetCollection<Contact>("Contacts");
+            return contacts.Find(new MongoDB.Bson.BsonDocument()).ToList();
         }
 
         public List<Staff> GetManagersStaff(string TableName)
@@ -359,8 +359,8 @@ namespace MongoProject
         {
             try
             {
-                IMongoCollection<Product> person = db.GetCollection<Product>(tableName);
-                return person.Find(new MongoDB.Bson.BsonDocument()).ToList();
+                IMongoCollection<Product> products = db.GetCollection<Product>(tableName);
+                return products.Find(new MongoDB.Bson.BsonDocument()).ToList();
             }
             catch (Exception)
             {
