@@ -60,7 +60,7 @@ namespace MongoProject
         public List<ManagerId> GetManagers()
         {
             IMongoCollection<ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
-            return managerDetails.Find(new MongoDB.Bson.BsonDocument()).ToList();
+            return managerDetails.Find(new BsonDocument()).ToList();
         }
 
         public Manager GetManager(Guid managerid)
@@ -97,15 +97,13 @@ namespace MongoProject
         public List<Staff> GetAllStaff(string name)
         {
             IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
-            List<Staff> staffs = staff.Find(s => s.StaffDetails.UserName.ToLower().Contains(name.ToLower()) && s.IsStaffActive == true).ToList();
-            return staffs;
+            return staff.Find(s => s.StaffDetails.UserName.ToLower().Contains(name.ToLower()) && s.IsStaffActive == true).ToList();
         }
 
         public List<Staff> GetAllUnAssignedStaff(string name)
         {
             IMongoCollection<Staff> staff = db.GetCollection<Staff>("Staffs");
-            List<Staff> staffs = staff.Find(s => s.StaffDetails.UserName.Contains(name) && s.IsStaffActive == true &&  s.AssignedTo.UserType == userType.NONE).ToList();
-            return staffs;
+            return staff.Find(s => s.StaffDetails.UserName.Contains(name) && s.IsStaffActive == true &&  s.AssignedTo.UserType == userType.NONE).ToList();
         }
 
         public bool CreateManager(UserCred managerCred)
@@ -150,8 +148,7 @@ namespace MongoProject
             try
             { 
             IMongoCollection <ManagerId> managerDetails = db.GetCollection<ManagerId>("ManagersDetail");
-            IEnumerable<ManagerId> manager = managerDetails.Find(m => m.Manager.UserName.ToLower().Contains(key.ToLower())).ToList();
-            return manager;
+            return managerDetails.Find(m => m.Manager.UserName.ToLower().Contains(key.ToLower())).ToList();
             }
             catch (Exception )
             {
@@ -226,7 +223,7 @@ namespace MongoProject
                 List<Staff> staffs = db.GetCollection<Staff>(data.id + "_Staffs").Find(s => s.IsStaffActive == true).ToList();
                 for(int i = 0; i < staffs.Count; i++)
                 {
-                    if(data.Product.Ids.Contains((staffs[i].StaffId).ToString()))
+                    if(data.Product.Ids.Contains(staffs[i].StaffId.ToString()))
                     {
                         IMongoCollection<Product> staffProducts = db.GetCollection<Product>(staffs[i].StaffId.ToString() + "_Products");
                         staffProducts.DeleteOne(p => p.ProductId == data.Product.ProductId);
@@ -324,7 +321,7 @@ namespace MongoProject
         public List<Contact> GetAllContacts()
         {
             IMongoCollection<Contact> contacts = db.GetCollection<Contact>("Contacts");
-            return contacts.Find(new MongoDB.Bson.BsonDocument()).ToList();
+            return contacts.Find(new BsonDocument()).ToList();
         }
 
         public List<Staff> GetManagersStaff(string TableName)
@@ -360,7 +357,7 @@ namespace MongoProject
             try
             {
                 IMongoCollection<Product> products = db.GetCollection<Product>(tableName);
-                return products.Find(new MongoDB.Bson.BsonDocument()).ToList();
+                return products.Find(new BsonDocument()).ToList();
             }
             catch (Exception)
             {
