@@ -23,23 +23,23 @@ namespace MongoProject
         /// Two removal members exist: this one takes the Product itself, RemoveProduct only its
         /// Guid.
         /// </summary>
-        bool DeleteProduct(Product id);
+        bool DeleteProduct(Product product);
         bool RemoveProduct(Guid product);
         bool AddContact(Contact contact);
         List<Contact> GetAllContacts();
         bool AddContacts(IEnumerable<Contact> contacts);
         bool RemoveContact(Guid contactid);
         bool UpdateProduct(Product product);
-        bool DeActivateManager(Manager staff);
+        bool DeActivateManager(Manager manager);
         Manager GetManager(Guid id);
-        bool AssignProductToManager(AddRemoveProduct Product);
+        bool AssignProductToManager(AddRemoveProduct data);
         bool RemoveProductToManager(AddRemoveProduct data);
         /// <summary>
         /// Assigns a whole batch of staff in one call. The table name and the authenticated manager
         /// are both supplied by the caller.
         /// </summary>
-        bool AssignStaffToManager(List<Staff> StaffId, String Table, AuthenticatedUser Manager);
-        bool RemoveStaffToManager(Staff StaffId);
+        bool AssignStaffToManager(List<Staff> staff, String Table, AuthenticatedUser manager);
+        bool RemoveStaffToManager(Staff staff);
         bool AddStaff(UserCred staff);
         bool DeActivateStaff(Guid staff);
         bool ActivateStaff(Guid staff);
