@@ -215,7 +215,6 @@ namespace MongoProject
             {
                 data.Product.Ids.RemoveAll(d => d == data.id);
                 IMongoCollection<Product> products = db.GetCollection<Product>("Products");
-                var upd = Builders<Product>.Update.Set(p => p.Ids, data.Product.Ids);
 
                 IMongoCollection<Product> managerProducts = db.GetCollection<Product>(data.id + "_Products");
                 managerProducts.DeleteOne(p => p.ProductId == data.Product.ProductId);
@@ -230,6 +229,7 @@ namespace MongoProject
                         data.Product.Ids.Remove(staffs[i].StaffId.ToString());
                     }
                 }
+                var upd = Builders<Product>.Update.Set(p => p.Ids, data.Product.Ids);
                 products.UpdateOne(p => p.ProductId == data.Product.ProductId, upd);
 
                 return true;
